@@ -185,7 +185,8 @@ namespace Microsoft.Web.WebView2.Core
 
 namespace Microsoft.Web.WebView2.WinForms
 {
-    public class WebView2 : Control
+    // A Panel, since Mono does not dock a text box that fills a plain Control.
+    public class WebView2 : Panel
     {
         private readonly TextBox Lines = new TextBox();
 
