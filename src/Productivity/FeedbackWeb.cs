@@ -5,6 +5,7 @@
  * newly saved report.
  */
 using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using Microsoft.Web.WebView2.Core;
 
@@ -33,12 +34,12 @@ namespace Productivity
                     String raw = e.WebMessageAsJson;
                     // A plain text check skips unrelated messages before deserializing them.
                     if (raw.IndexOf("\"feedbackRequest\"", StringComparison.Ordinal) < 0) return;
-                    var body = store.Json.Deserialize<System.Collections.Generic.Dictionary<String, Object>>(raw);
+                    var body = store.Json.Deserialize<Dictionary<String, Object>>(raw);
                     if (body == null || !body.ContainsKey("feedbackRequest")) return;
                     request = body["feedbackRequest"] as String;
                     Guid id;
                     if (!Guid.TryParseExact(request, "D", out id)) return;
-                    var submitted = (System.Collections.Generic.Dictionary<String, Object>)body["report"];
+                    var submitted = (Dictionary<String, Object>)body["report"];
                     // An empty report means read all reports. Otherwise kind, name and message are
                     // saved, and a missing key or a wrong type throws into the catch.
                     Object result = submitted.Count == 0
