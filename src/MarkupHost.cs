@@ -157,22 +157,22 @@ class MarkupHost : Form
         {
             try
             {
-            using (var dialog = new SaveFileDialog())
-            {
-                dialog.Title = "Save a copy";
-                dialog.FileName = name;
-                // A name ending in .zip, in any case, gets the batch filter and extension. Every
-                // other name is treated as a PNG.
-                Boolean archive = name.EndsWith(".zip", StringComparison.OrdinalIgnoreCase);
-                dialog.Filter = archive ? "Screenshot batch|*.zip" : "PNG picture|*.png";
-                dialog.DefaultExt = archive ? "zip" : "png";
-                dialog.AddExtension = true;
-                dialog.OverwritePrompt = true;
-                // Cancelling tells the page false. The finally block still releases the server.
-                if (dialog.ShowDialog(this) != DialogResult.OK) { ReportSaved(false); return; }
-                File.WriteAllBytes(dialog.FileName, png);
-                ReportSaved(true);
-            }
+                using (var dialog = new SaveFileDialog())
+                {
+                    dialog.Title = "Save a copy";
+                    dialog.FileName = name;
+                    // A name ending in .zip, in any case, gets the batch filter and extension.
+                    // Every other name is treated as a PNG.
+                    Boolean archive = name.EndsWith(".zip", StringComparison.OrdinalIgnoreCase);
+                    dialog.Filter = archive ? "Screenshot batch|*.zip" : "PNG picture|*.png";
+                    dialog.DefaultExt = archive ? "zip" : "png";
+                    dialog.AddExtension = true;
+                    dialog.OverwritePrompt = true;
+                    // Cancelling tells the page false. The finally block still releases the server.
+                    if (dialog.ShowDialog(this) != DialogResult.OK) { ReportSaved(false); return; }
+                    File.WriteAllBytes(dialog.FileName, png);
+                    ReportSaved(true);
+                }
             }
             catch (Exception error)
             {
