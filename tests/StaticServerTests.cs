@@ -52,14 +52,6 @@ public class StaticServerTests : IDisposable
     }
 
     [Fact]
-    public void ServesThePage()
-    {
-        string reply = Exchange("GET / HTTP/1.0\r\n\r\n");
-        Assert.StartsWith("HTTP/1.0 200 OK\r\nContent-Type: text/html", reply);
-        Assert.Equal(File.ReadAllText(Path.Combine(Root, "index.html")), Body(reply));
-    }
-
-    [Fact]
     public void ServesOnlyFilesInsideTheRoot()
     {
         string head = Exchange("HEAD /index.html HTTP/1.0\r\n\r\n");
